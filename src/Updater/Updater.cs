@@ -164,7 +164,7 @@ namespace EstateCardUpd
             try
             {
                 _currentErrors.Clear();
-                var currentDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                var currentDir = AppDomain.CurrentDomain.BaseDirectory;
 
                 if (_baseDirs != null && _baseDirs.Count > 0)
                 {
