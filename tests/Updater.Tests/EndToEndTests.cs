@@ -48,7 +48,7 @@ namespace EstateCardUpd.Tests
             var fakeCardApp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Карта учета");
             Directory.CreateDirectory(Path.GetDirectoryName(fakeCardApp));
             File.Copy("/bin/sleep", fakeCardApp);
-            var cardApp = Process.Start(fakeCardApp, "600");
+            Process.Start(fakeCardApp, "6");
             var baseDir = "e2e-" + Guid.NewGuid().ToString("N");
 
             var updater = StartUpdater(UpdaterTests.Serve(UpdaterTests.Zip("sub/a.txt", "new")) + "update.zip " + baseDir);
@@ -56,7 +56,6 @@ namespace EstateCardUpd.Tests
             Assert.False(updater.HasExited);
             Assert.False(Directory.Exists(Path.Combine(_outDir, baseDir)));
 
-            cardApp.Kill();
             Assert.True(updater.WaitForExit(60000));
             Assert.Equal("new", File.ReadAllText(Path.Combine(_outDir, baseDir, "sub", "a.txt")));
             Assert.Equal(new[] { "" }, WaitForCardAppLog());
