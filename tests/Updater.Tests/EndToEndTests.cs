@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -65,12 +63,7 @@ namespace EstateCardUpd.Tests
         [Fact]
         public void FailedDownloadHandsBackWithSkipUpdateCheckOnceMessageIsClosed()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-
-            var updater = StartUpdater($"http://127.0.0.1:{port}/update.zip");
+            var updater = StartUpdater($"http://127.0.0.1:{UpdaterTests.FreePort()}/update.zip");
             for (int i = 0; i < 60 && !updater.HasExited; i++)
             {
                 Thread.Sleep(1000);

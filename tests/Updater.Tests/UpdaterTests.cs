@@ -22,11 +22,7 @@ namespace EstateCardUpd.Tests
         /// <returns>Адрес сервера.</returns>
         internal static string Serve(byte[] zip)
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-
+            int port = FreePort();
             var http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{port}/");
             http.Start();
@@ -43,6 +39,18 @@ namespace EstateCardUpd.Tests
                 }
             }) { IsBackground = true }.Start();
             return $"http://127.0.0.1:{port}/";
+        }
+
+        /// <summary>
+        /// Возвращает свободный порт на 127.0.0.1.
+        /// </summary>
+        internal static int FreePort()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         /// <summary>
