@@ -131,7 +131,7 @@ namespace EstateCardUpd
             }
             finally
             {
-                if (Program.Updater.IsCurrentSucess || Program.Updater.IsAttemptsSpent)
+                if (Program.Updater.IsCurrentSucess || Program.Updater.IsAttemptsSpent || e.Error != null)
                 {
                     System.Diagnostics.Process.Start("карта учета.exe", skipArgs);
                     Application.Exit();

@@ -60,10 +60,14 @@ namespace EstateCardUpd.Tests
             Directory.Delete(Path.Combine(_outDir, baseDir), true);
         }
 
-        [Fact]
-        public void FailedDownloadHandsBackWithSkipUpdateCheckOnceMessageIsClosed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedDownloadHandsBackWithSkipUpdateCheckOnceMessageIsClosed(bool afterFailedUnpack)
         {
-            var updater = StartUpdater($"http://127.0.0.1:{UpdaterTests.FreePort()}/update.zip");
+            // Во втором случае первая распаковка не удается, а повторное скачивание получает 404.
+            var server = afterFailedUnpack ? UpdaterTests.Serve(UpdaterTests.Zip("bad.xml", "<r>"), 1) : $"http://127.0.0.1:{UpdaterTests.FreePort()}/";
+            var updater = StartUpdater(server + "update.zip");
             for (int i = 0; i < 60 && !updater.HasExited; i++)
             {
                 Thread.Sleep(1000);

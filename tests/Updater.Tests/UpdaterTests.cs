@@ -17,10 +17,10 @@ namespace EstateCardUpd.Tests
     public class UpdaterTests
     {
         /// <summary>
-        /// Отдает архив по HTTP на 127.0.0.1 по адресу /update.zip, на остальные адреса отвечает 404.
+        /// Отдает архив по HTTP на 127.0.0.1 по адресу /update.zip не более times раз, на остальные запросы отвечает 404.
         /// </summary>
         /// <returns>Адрес сервера.</returns>
-        internal static string Serve(byte[] zip)
+        internal static string Serve(byte[] zip, int times = int.MaxValue)
         {
             int port = FreePort();
             var http = new HttpListener();
@@ -31,7 +31,7 @@ namespace EstateCardUpd.Tests
                 while (true)
                 {
                     var ctx = http.GetContext();
-                    if (ctx.Request.Url.AbsolutePath == "/update.zip")
+                    if (ctx.Request.Url.AbsolutePath == "/update.zip" && times-- > 0)
                         ctx.Response.OutputStream.Write(zip, 0, zip.Length);
                     else
                         ctx.Response.StatusCode = 404;
